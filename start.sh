@@ -23,6 +23,6 @@ http {
 CONF
 fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$((port + 1)) & mono=$!
 nginx -p "$run" -c "$run/nginx.conf" & nginx=$!
-trap 'kill $mono $nginx 2>/dev/null; rm -rf "$run"' EXIT
+trap 'kill $mono $nginx 2>/dev/null; wait; rm -rf "$run"' EXIT
 trap exit INT TERM
 wait -n
