@@ -16,11 +16,12 @@ public sealed class Site : IDisposable
         Process.Start("cp", new[] { "-r", Path.Combine(repo, "src") + "/.", Root }).WaitForExit();
         File.Copy(Path.Combine(repo, "tests", "Probe.aspx"), Path.Combine(Root, "Probe.aspx"));
         string config = Path.Combine(Root, "Web.config");
-        File.WriteAllText(config, File.ReadAllText(config).Replace("\"false\"", isSecure ? "\"true\"" : "\"false\""));
+        if (isSecure) File.WriteAllText(config, File.ReadAllText(config).Replace("\"false\"", "\"true\""));
         int port = FreePort();
         Url = $"http://127.0.0.1:{port}/";
         server = Process.Start(Path.Combine(repo, "start.sh"), new[] { Root, port.ToString() });
-        for (int i = 0; i < 240 && Send(new HttpClient(), "Images/Logo.gif")?.StatusCode != HttpStatusCode.OK; i++) Thread.Sleep(250);
+        var client = new HttpClient();
+        for (int i = 0; i < 240 && Send(client, "Images/Logo.gif")?.StatusCode != HttpStatusCode.OK; i++) Thread.Sleep(250);
     }
 
     static int FreePort()
