@@ -92,6 +92,7 @@ namespace ASP
 			// Code that runs when a new session is started
 
 			// Taking active sessions in Application object
+			Application.Lock();
 			if (Application["activeSessions"] == null)
 				Application["activeSessions"] = 1;
 			else
@@ -105,6 +106,7 @@ namespace ASP
 			// active count reached since startup.
 			if (Convert.ToInt32(Application["activeSessions"]) > Convert.ToInt32(Application["maxSessions"]))
 				Application["maxSessions"] = Convert.ToInt32(Application["activeSessions"]);
+			Application.UnLock();
 
             // initialize Session variables
             Session["Theme"] = "LightBlueTheme";
@@ -121,8 +123,10 @@ namespace ASP
 			// is set to InProc in the Web.config file. If session mode is set to StateServer 
 			// or SQLServer, the event is not raised.
 
+			Application.Lock();
 			if (Application["activeSessions"] != null)
 				Application["activeSessions"] = Convert.ToInt32(Application["activeSessions"]) - 1;
+			Application.UnLock();
 
 			// Logging Session end in ErrorLog.txt
 			if (HttpContext.Current != null)
