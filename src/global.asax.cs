@@ -83,8 +83,7 @@ namespace ASP
 
             // If parsing or cutting throws, the full request URL is returned unchanged, so the
             // logo path may then point below the page name.
-            return strBaseUrl
-                    ;
+            return strBaseUrl;
         }
 
 		void Session_Start(Object sender, EventArgs e) 
