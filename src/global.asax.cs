@@ -177,8 +177,7 @@ namespace ASP
                     return strEncodedUrl;
                 }
 
-                string strBaseUrl = "";
-                strBaseUrl = requestUrl.Substring(0, requestUrl.IndexOf("?"));
+                string strBaseUrl = requestUrl.Substring(0, requestUrl.IndexOf("?"));
 
                 string strQueryParts = "";
                 // Keys are written back unencoded; only the values pass through HtmlEncode.
